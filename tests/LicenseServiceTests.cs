@@ -7,7 +7,6 @@ namespace PelsaDex.Tests;
 
 public sealed class LicenseServiceTests : DataDirectoryTest
 {
-    private const string Preview = "Activate a license to apply this MAC address.";
     private int _stateChanges;
 
     private LicenseService Service(string baseUrl, HttpClient? client = null)
@@ -43,12 +42,12 @@ public sealed class LicenseServiceTests : DataDirectoryTest
             Assert.Equal(new LicenseState(LicenseStatus.Invalid, "Enter a valid AVMC license key."), await service.ActivateAsync(key));
         var unconfigured = await service.ActivateAsync("AVMC-ABCD-EFGH-JKMN-PQ23");
         Assert.Equal((LicenseStatus.ServerUnavailable, "License server is not configured. Preview Mode remains active."), (unconfigured.Status, unconfigured.Message));
-        Assert.Equal(LicenseState.Preview(Preview), await service.ValidateForOperationAsync());
-        Assert.Equal(LicenseState.Preview(Preview), await service.DeactivateAsync());
+        Assert.Equal(LicenseState.Preview(), await service.ValidateForOperationAsync());
+        Assert.Equal(LicenseState.Preview(), await service.DeactivateAsync());
 
         await File.WriteAllTextAsync(AppPaths.LicenseCacheFile, "not a protected license");
         await service.InitializeAsync();
-        Assert.Equal(LicenseState.Preview(Preview), service.Current);
+        Assert.Equal(LicenseState.Preview(), service.Current);
         Assert.Equal(6, _stateChanges);
     }
 
