@@ -16,7 +16,7 @@ public sealed partial class LicenseService : IDisposable
     private readonly HttpClient _http;
     private readonly bool _ownsClient;
 
-    public LicenseState Current { get; private set; } = LicenseState.Preview("Activate a license to apply this MAC address.");
+    public LicenseState Current { get; private set; } = LicenseState.Preview();
     public event EventHandler? StateChanged;
 
     public LicenseService(AppConfiguration configuration, HttpClient? client = null)
@@ -48,7 +48,7 @@ public sealed partial class LicenseService : IDisposable
     {
         var cached = await ReadCacheAsync();
         if (cached is null)
-            return SetState(LicenseState.Preview("Activate a license to apply this MAC address."));
+            return SetState(LicenseState.Preview());
         if (!TryGetEndpoint("validate", out var endpoint))
             return SetState(EvaluateOffline(cached));
 
@@ -60,7 +60,7 @@ public sealed partial class LicenseService : IDisposable
     {
         var cached = await ReadCacheAsync();
         if (cached is null)
-            return SetState(LicenseState.Preview("Activate a license to apply this MAC address."));
+            return SetState(LicenseState.Preview());
         if (!TryGetEndpoint("deactivate", out var endpoint))
             return SetState(new LicenseState(LicenseStatus.ServerUnavailable, "License server is not configured; device deactivation requires an online server."));
 
@@ -164,7 +164,7 @@ public sealed partial class LicenseService : IDisposable
     private async Task<LicenseState> LoadOfflineStateAsync()
     {
         var cached = await ReadCacheAsync();
-        return cached is null ? LicenseState.Preview("Activate a license to apply this MAC address.") : EvaluateOffline(cached);
+        return cached is null ? LicenseState.Preview() : EvaluateOffline(cached);
     }
 
     private async Task<CachedLicense?> ReadCacheAsync()
